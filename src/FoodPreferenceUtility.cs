@@ -738,13 +738,13 @@ namespace FoodPreferences
             {
                 if (!context.TryVisitAttribute(attribute)) return null;
 
-                ItemStack stack = itemstackAttribute.value;
-                if (stack == null || !context.TryVisitStack(stack)) return null;
+                ItemStack storedStack = itemstackAttribute.value;
+                if (storedStack == null || !context.TryVisitStack(storedStack)) return null;
                 // A stored stack may not be resolved yet. It is resolved against this world, and
                 // it is dropped if that fails.
-                if (stack.Collectible == null && !stack.ResolveBlockOrItem(world)) return null;
+                if (storedStack.Collectible == null && !storedStack.ResolveBlockOrItem(world)) return null;
 
-                return stack.Collectible != null && !IsKnownNonFoodDoughContainerState(stack) ? stack : null;
+                return storedStack.Collectible != null && !IsKnownNonFoodDoughContainerState(storedStack) ? storedStack : null;
             }
 
             if (!(attribute is ITreeAttribute itemstackTree)) return null;
