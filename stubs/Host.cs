@@ -278,6 +278,11 @@ public sealed class Host
       {
         frame.Append(component is ItemstackTextComponent icon ? $"[{icon.Itemstack.GetName()}] " : ((RichTextComponent)component).DisplayText);
       }
+
+      if (frame[^1] != '\n')
+      {
+        frame.AppendLine();
+      }
     }
 
     return frame.ToString();
