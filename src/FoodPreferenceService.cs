@@ -70,6 +70,46 @@ public sealed class FoodPreferenceService
   }
 
   /// <summary>
+  /// Drops the cravings that have expired, then, while fewer than the most at once are active,
+  /// starts one for a food of the player's tiers that has a food group and is not craved yet,
+  /// drawn from the world's random.
+  /// </summary>
+  public void UpdateCravings(IPlayer player, IWorldAccessor world)
+  {
+    ITreeAttribute tiers = GetTree(player, TiersKey);
+    if (tiers is null)
+    {
+      return;
+    }
+
+    ITreeAttribute cravings = player.Entity.WatchedAttributes.GetTreeAttribute(PreferencesRootKey).GetOrAddTreeAttribute(CravingsKey);
+    double totalHours = world.Calendar.TotalHours;
+    string[] expired = cravings.Where(pair => cravings.GetDouble(pair.Key) <= totalHours).Select(pair => pair.Key).ToArray();
+    foreach (string code in expired)
+    {
+      cravings.RemoveAttribute(code);
+    }
+
+    List<string> candidates = tiers
+      .Select(pair => pair.Key)
+      .Where(code => !cravings.HasAttribute(code) && FoodPreferenceUtility.ResolveCollectible(world, code) is { } collectible && TryGetCravingGroup(collectible, out _))
+      .ToList();
+    bool started = false;
+    while (cravings.Count < settings.MaxActiveCravings && candidates.Count > 0)
+    {
+      int index = world.Rand.Next(candidates.Count);
+      cravings.SetDouble(candidates[index], totalHours + settings.CravingDurationHours);
+      candidates.RemoveAt(index);
+      started = true;
+    }
+
+    if (started || expired.Length > 0)
+    {
+      player.Entity.WatchedAttributes.MarkPathDirty(PreferencesRootKey);
+    }
+  }
+
+  /// <summary>
   /// The player's foods that resolve in this world, sorted by name.
   /// </summary>
   public List<FoodPreferenceListEntry> GetListEntries(IPlayer player, IWorldAccessor world)

@@ -6,12 +6,14 @@ using Vintagestory.API.Server;
 namespace FoodPreferences;
 
 /// <summary>
-/// The mod's start: one service a side, tiers for a player who joins, and on the client the window
-/// with its hotkey.
+/// The mod's start: one service a side; on the server tiers for a player who joins and a tick that
+/// updates cravings; on the client the window with its hotkey.
 /// </summary>
 public sealed class FoodPreferencesModSystem : ModSystem
 {
   public const string HotKeyCode = "foodpreferences";
+
+  private const int CravingsTickMilliseconds = 5000;
 
   private FoodPreferenceService service;
   private FoodPreferencesDialog dialog;
@@ -24,6 +26,15 @@ public sealed class FoodPreferencesModSystem : ModSystem
   public override void StartServerSide(ICoreServerAPI api)
   {
     api.Event.PlayerNowPlaying += player => service.AssignTiers(player, api.World);
+    api.Event.RegisterGameTickListener(_ => UpdateCravings(api), CravingsTickMilliseconds);
+  }
+
+  private void UpdateCravings(ICoreServerAPI api)
+  {
+    foreach (IPlayer player in api.World.AllOnlinePlayers)
+    {
+      service.UpdateCravings(player, api.World);
+    }
   }
 
   public override void StartClientSide(ICoreClientAPI api)
