@@ -110,6 +110,59 @@ public sealed class FoodPreferenceService
   }
 
   /// <summary>
+  /// Counts what was eaten toward the acquired taste of each Disliked or Hated ingredient (the stack
+  /// itself where it holds none): its satiety, up to the cap of a window that opens at the first
+  /// bite after the last one has run out. At the threshold the food moves up a tier and its progress
+  /// starts over.
+  /// </summary>
+  public void RecordEaten(IPlayer player, ItemStack stack, IWorldAccessor world)
+  {
+    ITreeAttribute tiers = GetTree(player, TiersKey);
+    if (!settings.AcquiredTasteEnabled || tiers is null || stack is null)
+    {
+      return;
+    }
+
+    List<ItemStack> ingredients = FoodPreferenceUtility.HasIngredients(stack) ? FoodPreferenceUtility.ReadIngredients(stack, world) : [stack];
+    ITreeAttribute acquiredTaste = player.Entity.WatchedAttributes.GetTreeAttribute(PreferencesRootKey).GetOrAddTreeAttribute(AcquiredTasteKey);
+    double totalHours = world.Calendar.TotalHours;
+    bool changed = false;
+    foreach (ItemStack ingredient in ingredients)
+    {
+      string code = FoodPreferenceUtility.IngredientCode(ingredient);
+      if (code is null || !tiers.HasAttribute(code) || !CanGainAcquiredTaste((FoodPreferenceTier)tiers.GetInt(code)))
+      {
+        continue;
+      }
+
+      // A pie's crust names its bread, whose satiety counts where the crust has none of its own.
+      float satiety = (ingredient.Collectible.NutritionProps ?? FoodPreferenceUtility.ResolveCollectible(world, code)?.NutritionProps)?.Satiety ?? 0;
+      ITreeAttribute progress = acquiredTaste.GetOrAddTreeAttribute(code);
+      if (!progress.HasAttribute(WindowStartKey) || totalHours >= progress.GetDouble(WindowStartKey) + settings.AcquiredTasteWindowHours)
+      {
+        progress.SetDouble(WindowStartKey, totalHours);
+        progress.SetFloat(WindowProgressKey, 0);
+      }
+
+      float gain = Math.Max(0, Math.Min(satiety, settings.AcquiredTasteWindowCap - progress.GetFloat(WindowProgressKey)));
+      progress.SetFloat(WindowProgressKey, progress.GetFloat(WindowProgressKey) + gain);
+      progress.SetFloat(ProgressKey, progress.GetFloat(ProgressKey) + gain);
+      if (progress.GetFloat(ProgressKey) >= settings.AcquiredTasteThreshold)
+      {
+        tiers.SetInt(code, tiers.GetInt(code) - 1);
+        acquiredTaste.RemoveAttribute(code);
+      }
+
+      changed = true;
+    }
+
+    if (changed)
+    {
+      player.Entity.WatchedAttributes.MarkPathDirty(PreferencesRootKey);
+    }
+  }
+
+  /// <summary>
   /// The player's foods that resolve in this world, sorted by name.
   /// </summary>
   public List<FoodPreferenceListEntry> GetListEntries(IPlayer player, IWorldAccessor world)

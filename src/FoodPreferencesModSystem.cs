@@ -1,13 +1,15 @@
+using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace FoodPreferences;
 
 /// <summary>
-/// The mod's start: one service a side; on the server tiers for a player who joins and a tick that
-/// updates cravings; on the client the window with its hotkey.
+/// The mod's start: one service a side; on the server the eating behavior on every food, tiers for
+/// a player who joins and a tick that updates cravings; on the client the window with its hotkey.
 /// </summary>
 public sealed class FoodPreferencesModSystem : ModSystem
 {
@@ -21,6 +23,19 @@ public sealed class FoodPreferencesModSystem : ModSystem
   public override void Start(ICoreAPI api)
   {
     service = new FoodPreferenceService(FoodPreferenceSettings.Load(api));
+  }
+
+  public override void AssetsFinalize(ICoreAPI api)
+  {
+    if (api.Side != EnumAppSide.Server)
+    {
+      return;
+    }
+
+    foreach (CollectibleObject collectible in api.World.Collectibles.Where(collectible => collectible.NutritionProps != null || collectible is BlockMeal))
+    {
+      collectible.CollectibleBehaviors = collectible.CollectibleBehaviors.Append(new FoodPreferenceEatingBehavior(collectible, service)).ToArray();
+    }
   }
 
   public override void StartServerSide(ICoreServerAPI api)
