@@ -577,6 +577,7 @@ namespace FoodPreferences
                 yield return PieCharredStateCode;
                 yield return "burnt";
                 yield return PiePerfectStateCode;
+                yield return "baked";
                 yield return PiePartBakedStateCode;
                 yield break;
             }
@@ -660,7 +661,7 @@ namespace FoodPreferences
             // A tree is first tried as one whole stack (it has "code" or "itemstack"). ToItemstack
             // marks a tree visited only once it finds one of those keys, so a plain tree still
             // passes the visit check below and can be walked.
-            if (TryAddAttributeIngredient(attribute, world, list, context, depth)) return true;
+            if (TryAddAttributeIngredient(attribute, world, list, context, depth)) return list.Count > initialCount;
 
             if (!(attribute is ITreeAttribute tree)) return false;
             if (!context.TryVisitAttribute(attribute)) return false;
