@@ -179,8 +179,6 @@ public class GuiElementTextInput : GuiElement
   public string Text { get; private set; } = string.Empty;
   public string PlaceHolderText { get; private set; }
 
-  public override bool Focusable => true;
-
   public void SetPlaceHolderText(string text) => PlaceHolderText = text;
 
   public void SetValue(string text, bool setCaretPosToEnd = true)

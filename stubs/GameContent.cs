@@ -8,8 +8,6 @@ namespace Vintagestory.GameContent;
 public enum EnumPiePartType
 {
   Crust,
-  Filling,
-  Topping,
 }
 
 public class InPieProperties

@@ -140,7 +140,7 @@ public sealed class Host
   public HostWorld World { get; }
   public HostServerApi Server { get; }
   public HostClientApi Client { get; }
-  public GuiComposer OpenComposer => Client.OpenedGuis.LastOrDefault()?.SingleComposer;
+  private GuiComposer OpenComposer => Client.OpenedGuis.LastOrDefault()?.SingleComposer;
 
   /// <summary>
   /// Reads item types from a JSON array: code, name, class ("BlockMeal" for a meal block, else an
