@@ -75,8 +75,8 @@ namespace FoodPreferences
             "gigantic"
         };
         /// <summary>
-        /// The empty domain lets unqualified codes be treated too. "game" is accepted only for crop
-        /// food paths.
+        /// The empty domain lets unqualified codes be treated too. It and "game" are accepted only
+        /// for crop food paths.
         /// </summary>
         private static readonly HashSet<string> ArtOfGrowingDomains = new HashSet<string>(StringComparer.Ordinal)
         {
@@ -216,9 +216,9 @@ namespace FoodPreferences
         private static (string Domain, string Path) NormalizeArtOfGrowingCode(string domain, string path)
         {
             if (!ArtOfGrowingDomains.Contains(domain) || string.IsNullOrWhiteSpace(path)) return (domain, path);
-            // Vanilla "game" codes are only rewritten when they are crop food paths, so unrelated
-            // game items ending in "-small" or "-large" keep their codes.
-            if (string.Equals(domain, "game", StringComparison.Ordinal) && !IsArtOfGrowingFoodPath(path)) return (domain, path);
+            // Vanilla codes, "game" or unqualified, are only rewritten when they are crop food
+            // paths, so unrelated game items ending in "-small" or "-large" keep their codes.
+            if ((domain.Length == 0 || string.Equals(domain, "game", StringComparison.Ordinal)) && !IsArtOfGrowingFoodPath(path)) return (domain, path);
 
             path = StripArtOfGrowingSizeToken(path);
 
@@ -233,12 +233,13 @@ namespace FoodPreferences
             if (path.StartsWith("vegetable-", StringComparison.Ordinal)) return ("game", path);
 
             // Seeds map to the matching vanilla food. "seeds-rye-huge" becomes "seeds-rye" and
-            // then "game:grain-rye". Seed types not listed here keep their own domain and path.
+            // then "grain-rye", unqualified like the vanilla grain's own short code. Seed types not
+            // listed here keep their own domain and path.
             if (path.StartsWith("seeds-", StringComparison.Ordinal))
             {
                 string seedType = path.Substring("seeds-".Length);
-                if (ArtOfGrowingVanillaGrainTypes.Contains(seedType)) return ("game", "grain-" + seedType);
-                if (ArtOfGrowingVanillaLegumeTypes.Contains(seedType)) return ("game", "legume-" + seedType);
+                if (ArtOfGrowingVanillaGrainTypes.Contains(seedType)) return (string.Empty, "grain-" + seedType);
+                if (ArtOfGrowingVanillaLegumeTypes.Contains(seedType)) return (string.Empty, "legume-" + seedType);
                 if (string.Equals(seedType, "pumpkin", StringComparison.Ordinal)) return ("game", "vegetable-pumpkin");
             }
 
@@ -261,7 +262,7 @@ namespace FoodPreferences
         {
             vanillaCode = string.Empty;
             if (!ArtOfGrowingDomains.Contains(domain) || string.IsNullOrWhiteSpace(path)) return false;
-            if (string.Equals(domain, "game", StringComparison.Ordinal) && !IsArtOfGrowingFoodPath(path)) return false;
+            if ((domain.Length == 0 || string.Equals(domain, "game", StringComparison.Ordinal)) && !IsArtOfGrowingFoodPath(path)) return false;
             // This path only succeeds when a size token was actually present. Untagged codes are
             // left to NormalizeArtOfGrowingCode.
             if (!TryStripArtOfGrowingSizeToken(path, out string strippedPath)) return false;

@@ -325,6 +325,7 @@ public sealed class FoodPreferencesDialog : GuiDialog
     float totalHeight = (float)Math.Max(clipHeight, richtext.TotalHeight);
     maxScrollOffset = Math.Max(0, totalHeight - clipHeight);
     SingleComposer.GetScrollbar(ScrollbarKey).SetHeights(clipHeight, totalHeight);
+    SingleComposer.GetScrollbar(ScrollbarKey).CurrentYPosition = 0;
     OnScrollbarChanged(0);
   }
 

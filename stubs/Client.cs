@@ -222,12 +222,18 @@ public class GuiElementScrollbar : GuiElement
     this.onNewScrollbarValue = onNewScrollbarValue;
   }
 
+  public float CurrentYPosition { get; set; }
+
   public void SetHeights(float visibleHeight, float totalHeight) { }
 
   /// <summary>
-  /// What dragging the handle does: hands the new offset to the dialog.
+  /// What dragging the handle does: moves it and hands the new offset to the dialog.
   /// </summary>
-  public void ScrollTo(float value) => onNewScrollbarValue(value);
+  public void ScrollTo(float value)
+  {
+    CurrentYPosition = value;
+    onNewScrollbarValue(value);
+  }
 }
 
 public abstract class RichTextComponentBase

@@ -33,8 +33,8 @@ public class FoodPreferenceUtilityTests
   [InlineData("artofgrowing:vegetable-small-carrot", "game:vegetable-carrot", "game:vegetable-carrot")]
   [InlineData("artofgrowing:pickledlegume-soybean", "game:pickledlegume-soybean", "")]
   [InlineData("artofgrowing:vegetable-pumpkin-large", "game:vegetable-pumpkin", "")]
-  [InlineData("artofgrowing:seeds-rye-huge", "game:grain-rye", "")]
-  [InlineData("aogbreedingaddon:seeds-soybean", "game:legume-soybean", "")]
+  [InlineData("artofgrowing:seeds-rye-huge", "grain-rye", "")]
+  [InlineData("aogbreedingaddon:seeds-soybean", "legume-soybean", "")]
   [InlineData("artofgrowing:seeds-pumpkin", "game:vegetable-pumpkin", "")]
   [InlineData("game:pickledvegetable-carrot-huge", "game:pickledvegetable-carrot-huge", "")]
   public void NormalizeFoodCodeMapsAddOnCodesToTheBaseGame(string code, string normalized, string vanilla)
