@@ -121,7 +121,7 @@ public sealed class FoodPreferencesDialog : GuiDialog
     if (IsOpened() && IsCravingsTabActive())
     {
       // Falls back to hour 0 when the world or calendar is not available.
-      double totalHours = Convert.ToDouble(clientApi.World?.Calendar?.TotalHours ?? 0);
+      double totalHours = clientApi.World?.Calendar?.TotalHours ?? 0;
       // Refreshes every quarter game hour. At hour 100.0 the next refresh is at 100.25.
       if (nextCravingsRefreshTotalHours < 0 || totalHours >= nextCravingsRefreshTotalHours)
       {
@@ -191,7 +191,7 @@ public sealed class FoodPreferencesDialog : GuiDialog
     // there.
     nextCravingsRefreshTotalHours =
       selectedTab.Tier is null
-        ? Convert.ToDouble(clientApi.World?.Calendar?.TotalHours ?? 0) + 0.25
+        ? (clientApi.World?.Calendar?.TotalHours ?? 0) + 0.25
         : -1;
 
     SingleComposer = clientApi
@@ -446,7 +446,7 @@ public sealed class FoodPreferencesDialog : GuiDialog
       ];
     }
 
-    double totalHours = Convert.ToDouble(clientApi.World?.Calendar?.TotalHours ?? 0);
+    double totalHours = clientApi.World?.Calendar?.TotalHours ?? 0;
     // Uses 24 hours per day when no calendar is available.
     float hoursPerDay = clientApi.World?.Calendar?.HoursPerDay ?? 24;
     List<RichTextComponentBase> children = new(cravings.Count * 2);
