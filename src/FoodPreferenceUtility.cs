@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Vintagestory.API.Common;
@@ -426,7 +425,7 @@ namespace FoodPreferences
 
                 ItemStack remappedIngredient = ingredient.Clone();
                 if (remappedIngredient.Attributes == null) remappedIngredient.Attributes = new TreeAttribute();
-                remappedIngredient.Attributes?.SetString(IngredientCodeOverrideAttributeKey, resolvedBreadCode);
+                remappedIngredient.Attributes.SetString(IngredientCodeOverrideAttributeKey, resolvedBreadCode);
                 pieIngredients[i] = remappedIngredient;
             }
         }
@@ -775,7 +774,7 @@ namespace FoodPreferences
 
             // Attributes are copied only when they hold no nested contents or pie data, so an
             // ingredient does not carry another ingredient list along.
-            if (itemstackTree["attributes"]is ITreeAttribute attributeTree && CanCloneStackAttributes(attributeTree, depth + 1))
+            if (itemstackTree["attributes"] is ITreeAttribute attributeTree && CanCloneStackAttributes(attributeTree, depth + 1))
             {
                 stack.Attributes = attributeTree.Clone();
             }
