@@ -158,8 +158,8 @@ namespace FoodPreferences
 
         /// <summary>
         /// Trims and lowercases, maps Art of Growing codes, then strips direction suffixes. An
-        /// unqualified code stays unqualified, with no "game:" added. Null or blank input is
-        /// returned as is.
+        /// unqualified code stays unqualified unless it maps to a "game:" crop code. Null or blank
+        /// input is returned as is.
         /// </summary>
         public static string NormalizeFoodCode(string code)
         {
